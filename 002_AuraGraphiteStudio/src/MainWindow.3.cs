@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using AuraGraphiteStudio.Core;
 
 namespace AuraGraphiteStudio
 {

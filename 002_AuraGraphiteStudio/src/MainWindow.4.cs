@@ -16,6 +16,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Animation;
 using System.Windows.Shell;
 using System.Web.Script.Serialization;
+using AuraGraphiteStudio.Core;
 
 namespace AuraGraphiteStudio
 {

@@ -14,6 +14,7 @@ using System.Web.Script.Serialization;
 using System.Threading.Tasks;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
+using AuraGraphiteStudio.Core;
 
 namespace AuraGraphiteStudio
 {

@@ -12,6 +12,7 @@ using System.Threading;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using System.Management;
+using AuraGraphiteStudio.Core;
 
 namespace AuraGraphiteStudio
 {

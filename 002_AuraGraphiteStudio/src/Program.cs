@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Windows;
+using AuraGraphiteStudio.Core;
 
 namespace AuraGraphiteStudio
 {

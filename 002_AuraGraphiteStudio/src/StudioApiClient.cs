@@ -7,6 +7,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
+using AuraGraphiteStudio.Core;
 
 namespace AuraGraphiteStudio
 {
