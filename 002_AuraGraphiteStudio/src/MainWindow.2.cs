@@ -160,7 +160,7 @@ namespace AuraGraphiteStudio
                 {
                     // Marking the key handled before awaiting keeps Ctrl+Enter from also inserting
                     // a newline into the prompt, since AcceptsReturn is on.
-                    e.Handled = true; await DoTextGenerateSseAsync();
+                    e.Handled = true; OnGenTextClick(s, e);
                 }
             };
             promptSp.Children.Add(_txtTextPrompt);
@@ -181,8 +181,8 @@ namespace AuraGraphiteStudio
             _btnGenText = MakeEmeraldBtn(IcoBolt, "Сгенерировать текст", 34, out _lblBtnGenText);
             // The button and Ctrl+Enter both call the same method. Neither path disables the
             // trigger here, so any guard against overlapping requests has to live inside
-            // DoTextGenerateSseAsync.
-            _btnGenText.Click += async (s, e) => await DoTextGenerateSseAsync();
+            // OnGenTextClick.
+            _btnGenText.Click += OnGenTextClick;
             Grid.SetColumn(_btnGenText, 1);
             genRow.Children.Add(_btnGenText);
 

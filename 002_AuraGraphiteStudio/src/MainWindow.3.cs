@@ -221,71 +221,9 @@ namespace AuraGraphiteStudio
 
             _engine.OnWorkDone += (workTier, units, artifactSha, isIdleTurbo, trainerReceipt) =>
             {
-                Task.Run(() =>
-                {
-                    if (_api == null)
-                    {
-                        return;
-                    }
-                    // When no ticket was recorded for this tier, the receipt is still submitted
-                    // with an empty token.
-                    string ticketToken = "";
-                    lock (_workTicketLock)
-                    {
-                        if (_activeWorkTickets.TryGetValue(workTier, out var ticket))
-                        {
-                            ticketToken = ticket.WorkToken;
-                            // The ticket is taken out under the lock so that it is consumed once,
-                            // even if a second completion for the same tier arrives.
-                            _activeWorkTickets.Remove(workTier);
-                        }
-                    }
-
-                    // This call blocks on the pool thread. The profile and ledger are refreshed
-                    // only after the server accepts the receipt, and a null or failed result
-                    // changes nothing on screen.
-                    var res = _api.SubmitWorkReceipt(workTier, units, artifactSha, isIdleTurbo, trainerReceipt, ticketToken);
-                    if (res != null && res.Ok)
-                    {
-                        // Re-fetch dashboard metrics from backend ledger
-                        var pdata = _api.GetProfile();
-                        if (pdata != null)
-                        {
-                            Dispatcher.BeginInvoke(new Action(() => RenderProfileData(pdata)));
-                        }
-
-                        // The request asks for at most 80 ledger rows. Rendering is queued to the
-                        // UI thread because the rows were fetched here, on the pool thread.
-                        var lrows = _api.GetLedger(80);
-                        if (lrows != null)
-                        {
-                            Dispatcher.BeginInvoke(new Action(() => RenderLedgerRows(lrows)));
-                        }
-
-                        // Check high-reward achievements and autonomous window warnings
-                        if (!string.IsNullOrEmpty(res.WindowWarning))
-                        {
-                            Dispatcher.BeginInvoke(new Action(() =>
-                            {
-                                _lblComputeGov.Text = res.WindowWarning;
-                                // The gold foreground is not reset here, so later governor texts
-                                // stay gold.
-                                _lblComputeGov.Foreground = B(ColGold);
-                                System.Windows.MessageBox.Show(res.WindowWarning, "Автономное окно GRC", MessageBoxButton.OK, MessageBoxImage.Warning);
-                            }));
-                        }
-                        else if (res.AchievementsUnlocked != null && res.AchievementsUnlocked.Count > 0)
-                        {
-                            // The message string is built on the pool thread, and only the dialog
-                            // is queued to the UI thread.
-                            string acts = "АУРА начислила достижение за вычислительный вклад: " + string.Join(", ", res.AchievementsUnlocked);
-                            Dispatcher.BeginInvoke(new Action(() =>
-                            {
-                                System.Windows.MessageBox.Show(acts, "+ Достижения!", MessageBoxButton.OK, MessageBoxImage.Information);
-                            }));
-                        }
-                    }
-                });
+                // The real ticket claim (issue on demand, proof, credit) lives in
+                // ClaimWorkInBackground, which already runs on the thread pool.
+                ClaimWorkInBackground(workTier, units, artifactSha, isIdleTurbo, trainerReceipt);
             };
         }
 

@@ -24,8 +24,8 @@ namespace AuraGraphiteStudio
     {
         /// <summary>
         /// Builds and shows the modal hub dialog with the referral, device-linking and one-off
-        /// purchase cards. Each button handler reads `_lastWalletSnap` when clicked, not when the
-        /// dialog opened, so a wallet refresh during payment polling is picked up.
+        /// purchase cards. The cards show `_lastWalletSnap` as it is when the dialog opens;
+        /// WireAccountDialog joins the buttons to the server.
         /// </summary>
         private void OpenAccountHubDialog()
         {
@@ -51,9 +51,6 @@ namespace AuraGraphiteStudio
             g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             g.Children.Add(new Border { Background = MakeHorizGrad(ColEmerald, ColEmeraldHi) });
             var top = new Grid { Background = B(ColTitleTop) };
-            // DragMove throws if the left button is no longer down when it runs; the empty catch
-            // discards that.
-            top.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) { try { dlg.DragMove(); } catch { } };
             top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             top.Children.Add(new TextBlock {
@@ -63,7 +60,6 @@ namespace AuraGraphiteStudio
                 Margin = new Thickness(14, 0, 0, 0) });
             var xButton = MakeChromeBtn("✕", "Закрыть", true);
             xButton.Margin = new Thickness(0, 0, 8, 0);
-            xButton.Click += delegate(object s, RoutedEventArgs e) { dlg.Close(); };
             Grid.SetColumn(xButton, 1);
             top.Children.Add(xButton);
             Grid.SetRow(top, 1); g.Children.Add(top);
@@ -94,32 +90,6 @@ namespace AuraGraphiteStudio
                 FontFamily = new FontFamily("Consolas") };
             var btnRef = MakeGhostBtn(null, "Применить код", 29);
             btnRef.BorderBrush = B(ColEmeraldLine);
-            btnRef.Click += async delegate(object s, RoutedEventArgs e) {
-                // Codes are trimmed and upper-cased before sending. For example, " aura-9f "
-                // becomes "AURA-9F". Anything under 4 characters is rejected locally without a
-                // request.
-                string code = txtRef.Text != null ? txtRef.Text.Trim().ToUpperInvariant() : "";
-                if (code.Length < 4) { lblStatus.Text = "Реферальный код слишком короткий."; return; }
-                // Uses the current device id when one is set, otherwise derives one, so the
-                // referral can still be sent before the id is cached.
-                string dev = _currentDeviceId != null ? _currentDeviceId : DeriveStableDeviceId();
-                // The button stays disabled until the finally block re-enables it, which blocks
-                // duplicate submissions while the request is pending.
-                btnRef.IsEnabled = false; lblStatus.Text = "Отправка запроса…";
-                try {
-                    // With no wallet snapshot, empty strings are passed for both certificate
-                    // fields instead of null.
-                    var resp = await Agent.ApplyReferralAsync(dev, code, _lastWalletSnap != null ? _lastWalletSnap.DeviceCertSha256Hex : "", _lastWalletSnap != null ? _lastWalletSnap.DeviceCertDerB64 : "");
-                    if (resp != null && resp.success) {
-                        lblStatus.Text = "✓ " + (String.IsNullOrEmpty(resp.reason) ? "Реферал применён! +50 токенов получены." : resp.reason);
-                        // The wallet is refreshed only after a successful apply, so the header
-                        // counts update.
-                        await RefreshWalletAsync(false);
-                    } else {
-                        lblStatus.Text = "⚠ Ошибка: " + (resp != null && !String.IsNullOrEmpty(resp.reason) ? resp.reason : "Не удалось применить реферальный код.");
-                    }
-                } catch (Exception ex) { lblStatus.Text = "⚠ Ошибка: " + ex.Message; } finally { btnRef.IsEnabled = true; }
-            };
             refRow.Children.Add(txtRef);
             Grid.SetColumn(btnRef, 1);
             refRow.Children.Add(btnRef);
@@ -143,19 +113,6 @@ namespace AuraGraphiteStudio
                 Foreground = B(ColGold), VerticalAlignment = VerticalAlignment.Center };
             var btnCode = MakeGhostBtn(null, "Создать 6-значный код", 29);
             btnCode.BorderBrush = B(ColGoldLine);
-            // Each click requests a new pairing code. The label shows the code together with its
-            // expiry, passed through Nz.
-            btnCode.Click += async delegate(object s, RoutedEventArgs e) {
-                string dev = _currentDeviceId != null ? _currentDeviceId : DeriveStableDeviceId();
-                btnCode.IsEnabled = false; lblStatus.Text = "Генерация кода привязки…";
-                try {
-                    var resp = await Agent.IssuePairingAsync(dev);
-                    if (resp != null && resp.success) {
-                        lblCode.Text = "Код: " + resp.code + " (до " + Nz(resp.expires_at) + ")";
-                        lblStatus.Text = "Код создан. Введите его в AURA Contenta или боте Telegram.";
-                    } else lblStatus.Text = "⚠ " + (resp != null && !String.IsNullOrEmpty(resp.reason) ? resp.reason : "Не удалось создать код.");
-                } catch (Exception ex) { lblStatus.Text = "⚠ Ошибка: " + ex.Message; } finally { btnCode.IsEnabled = true; }
-            };
             linkRow.Children.Add(lblCode);
             Grid.SetColumn(btnCode, 1);
             linkRow.Children.Add(btnCode);
@@ -178,10 +135,10 @@ namespace AuraGraphiteStudio
                 new string[] { "pack_350", "+350 тк · 490 ₽" },
                 new string[] { "pack_1000", "+1000 тк · 1190 ₽" }
             };
+            var packs = new List<KeyValuePair<string, Button>>();
             for (int pi = 0; pi < payPacks.Length; pi++) {
-                // Copies the pack id into a per-iteration local. The async handler runs later,
-                // after the loop has finished, and must see its own pack rather than the loop's
-                // last state.
+                // Copies the pack id into a per-iteration local, paired with its button for
+                // WireAccountDialog.
                 string pid = payPacks[pi][0];
                 var pbtn = MakeEmeraldBtn(null, payPacks[pi][1], 32);
                 pbtn.Padding = new Thickness(6, 0, 6, 0);
@@ -189,44 +146,7 @@ namespace AuraGraphiteStudio
                 // relies on there being exactly three packs, since index 2 is treated as the last
                 // one.
                 pbtn.Margin = new Thickness(pi == 0 ? 0 : 4, 0, pi == 2 ? 0 : 4, 0);
-                pbtn.Click += async delegate(object s, RoutedEventArgs e) {
-                    string dev = _currentDeviceId != null ? _currentDeviceId : DeriveStableDeviceId();
-                    // Snapshots the wallet before the await, so the payment is created against the
-                    // state seen at click time.
-                    WalletSnapshot wagsnap0 = _lastWalletSnap;
-                    lblStatus.Text = "Обращение к API Robokassa..."; 
-                    AgentPaymentResponse created = null;
-                    try { created = await Agent.CreatePaymentAsync(dev, pid, "costs", wagsnap0); }
-                    catch (Exception ex) { lblStatus.Text = "⚠ Ошибка: " + ex.Message; return; }
-                    // An invoice counts as usable only if it succeeded and has both a payment id
-                    // and a URL. Otherwise the server's reason or a generic message is shown.
-                    if (created == null || !created.success || String.IsNullOrEmpty(created.payment_id) || String.IsNullOrEmpty(created.payment_url)) {
-                        string r = created != null && !String.IsNullOrEmpty(created.reason) ? created.reason : "Не удалось открыть счет на оплату";
-                        lblStatus.Text = "⚠ " + r; return;
-                    }
-                    // First opens the URL via explorer.exe, quoted so that query characters stay
-                    // one argument. If that throws, it falls back to shell-executing the URL
-                    // directly. The handler stops only if both attempts fail.
-                    try { System.Diagnostics.Process.Start("explorer.exe", "\"" + created.payment_url + "\""); }
-                    catch { try { System.Diagnostics.Process.Start(created.payment_url); } catch { lblStatus.Text = "⚠ Не удалось открыть браузер."; return; } }
-                    lblStatus.Text = "Счет Robokassa открыт. Ожидание оплаты " + created.amount + " ₽ от " + Nz(created.email, "почты / карты") + "...";
-                    // Polls 120 times at 1.5 s intervals, about 3 minutes in total. The loop
-                    // always runs its full count. It then writes the timeout text, which replaces
-                    // any status shown during polling.
-                    for (int poll = 0; poll < 120; poll++) {
-                        await Task.Delay(1500);
-                        try {
-                            var snapState = await Agent.PostAsync(dev, "", "poller_d_check", 0.0, "studio");
-                            if (snapState != null && snapState.success && snapState.wallet != null) {
-                                // The snapshot and its salt are stored together so they always
-                                // come from the same response.
-                                _lastWalletSnap = snapState.wallet; _lastWalletSalt = snapState.wallet_salt;
-                                UpdateWalletUi(snapState.wallet);
-                            }
-                        } catch {}
-                    }
-                    lblStatus.Text = "Таймаут ожидания RoboKassa. Проверьте баланс повторно.";
-                };
+                packs.Add(new KeyValuePair<string, Button>(pid, pbtn));
                 Grid.SetColumn(pbtn, pi);
                 payRow.Children.Add(pbtn);
             }
@@ -236,6 +156,9 @@ namespace AuraGraphiteStudio
             inner.Children.Add(lblStatus);
             Grid.SetRow(inner, 2); g.Children.Add(inner);
             frame.Child = g; dlg.Content = frame;
+            // The controls go to WireAccountDialog, which joins them to the signed StudioApiClient
+            // calls (referral, link code, checkout) and sets the close and drag handlers.
+            WireAccountDialog(dlg, top, xButton, lblStatus, txtRef, btnRef, lblCode, btnCode, packs);
             // ShowDialog blocks until the dialog closes. Async handlers still run on the
             // dispatcher while it is open.
             dlg.ShowDialog();
@@ -349,8 +272,9 @@ namespace AuraGraphiteStudio
                         try
                         {
                             // The 1.5 s timeout lets the loop recheck `_wakeStop` even when
-                            // nothing signals.
-                            if (_wakeEvent != null && _wakeEvent.WaitOne(1500))
+                            // nothing signals. The non-short-circuit `|` also consumes a
+                            // wake.signal file each round, the second route a launch uses.
+                            if ((_wakeEvent != null && _wakeEvent.WaitOne(1500)) | ConsumeWakeSignal())
                             {
                                 // Rechecks the stop flag after a wake, so a signal used to unblock
                                 // shutdown does not restore the window.
@@ -358,7 +282,7 @@ namespace AuraGraphiteStudio
                                 {
                                     break;
                                 }
-                                this.Dispatcher.BeginInvoke(new Action(RestoreFromTray));
+                                this.Dispatcher.BeginInvoke(new Action(WakeAndPoll));
                             }
                         }
                         catch
@@ -371,6 +295,9 @@ namespace AuraGraphiteStudio
                 // Background thread, so it never keeps the process alive at exit.
                 th.IsBackground = true;
                 th.Name = "studio-wake-listener";
+                // A wake.signal left from an earlier run is dropped, so a --minimized start stays
+                // in the tray.
+                ConsumeWakeSignal();
                 th.Start();
             }
             catch

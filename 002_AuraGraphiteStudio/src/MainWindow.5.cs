@@ -200,7 +200,7 @@ namespace AuraGraphiteStudio {
             _btnGenImg.IsEnabled = false;
             _pbImgGen.Visibility = Visibility.Visible;
             _lblImgMeter.Text = "Нейросеть рендерит макет…";
-            _imgResult.Source = null;
+            _imgPreview.Source = null;
 
             string hl = (_chkImgHl.IsChecked == true) ? "да" : "нет";
             var imgItem = _cmbImgModel.SelectedItem as ComboBoxItem;
@@ -239,7 +239,7 @@ namespace AuraGraphiteStudio {
                         bmp.StreamSource = new System.IO.MemoryStream(data);
                         bmp.EndInit();
                         bmp.Freeze();
-                        _imgResult.Source = bmp;
+                        _imgPreview.Source = bmp;
                     }
                 }
                 catch { }
@@ -258,7 +258,7 @@ namespace AuraGraphiteStudio {
 
         private async void OnCheckUpdatesClick(object sender, RoutedEventArgs e)
         {
-            await CheckUpdatesAsync(false);
+            await CheckForUpdatesAsync(false);
         }
 
         private async void OnInstallUpdateClick(object sender, RoutedEventArgs e)

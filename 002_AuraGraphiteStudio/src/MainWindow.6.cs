@@ -45,7 +45,7 @@ namespace AuraGraphiteStudio
             // throws; the exception still propagates to the caller.
             try
             {
-                result = await Task.Run(() => _api.GenerateImage(prompt, hl, imgModel));
+                result = await Task.Run(() => _api.GenerateImage(prompt, _selectedStyle, _selectedAspect, hl, imgModel));
             }
             finally
             {

@@ -234,7 +234,7 @@ namespace AuraGraphiteStudio
             Loaded += async (s, e) =>
             {
                 ApplyWindowStatePadding();
-                EnsureTray();
+                InitTray();
                 StartWakeListener();
                 RegisterWakeHotkey();     // Ctrl+Shift+A — принудительное пробуждение
                 // A cached update is shown before any network call, so the prompt appears even
@@ -244,8 +244,8 @@ namespace AuraGraphiteStudio
                 {
                     _pendingUpdate = cached;
                     ShowUpdatePrompt(cached, false);
-                    SetProfileMessage("Доступно обновление v" + cached.Version);
-                    WriteLog("Доступно обновление v" + cached.Version);
+                    SetProfileMessage("Доступно обновление v" + cached.LatestVersion);
+                    AppendEngineLogSafe("Доступно обновление v" + cached.LatestVersion);
                 }
                 // The wallet and job refresh is awaited before the next job is scheduled and the
                 // timers start, so they begin from fresh server state.
@@ -259,9 +259,12 @@ namespace AuraGraphiteStudio
                 if (!string.IsNullOrWhiteSpace(_captureDir))
                 {
                     SwitchTab(0);
+                    // Fixed demo figures fill every panel, so the screenshots do not depend on
+                    // the server or on this PC's history.
+                    PopulateVisualPreviewDemo();
                     // The capture is started without awaiting it, so the Loaded handler finishes
                     // first.
-                    _ = CaptureAfterRenderAsync(_captureDir);
+                    _ = CaptureTabScreenshotsAsync(_captureDir);
                 }
             };
 
