@@ -142,6 +142,9 @@ namespace AuraGraphiteStudio
 
             _engine.OnGpu += (nm, temp, used, tot) =>
             {
+                // Kept for the next device registration (FetchWalletSnapshot).
+                _lastGpuName = nm;
+                _lastGpuVramMb = tot;
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     // A total VRAM of 0 or less is treated as "no GPU figures", and nm is shown as

@@ -174,7 +174,7 @@ namespace AuraGraphiteStudio {
 
         private async void OnGenImageClick(object sender, RoutedEventArgs e)
         {
-            await RunImageGenerationAsync();
+            await GenerateImageAsync();
         }
 
         private async void OnPromptKeyDown(object sender, KeyEventArgs e)
@@ -185,7 +185,7 @@ namespace AuraGraphiteStudio {
             {
                 e.Handled = true;
                 if (_btnGenImg.IsEnabled)
-                    await RunImageGenerationAsync();
+                    await GenerateImageAsync();
             }
         }
 

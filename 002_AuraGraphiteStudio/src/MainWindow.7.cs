@@ -321,7 +321,6 @@ namespace AuraGraphiteStudio
         {
             if (_engineStarted || !string.IsNullOrWhiteSpace(_captureDir)) return;
             _engineStarted = true;
-            _engine.OnGpu += (nm, temp, used, tot) => { _lastGpuName = nm; _lastGpuVramMb = tot; };
             _engine.Start();
             _engine.SendSchedule(_cfg.NightTurboEnabled, _cfg.NightStartHour, _cfg.NightEndHour, _cfg.MaxGpuTempC);
         }

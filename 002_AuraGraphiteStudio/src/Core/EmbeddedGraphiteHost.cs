@@ -141,17 +141,14 @@ namespace AuraGraphiteStudio.Core
         /// </summary>
         public void Stop()
         {
+            SendCommand(new { cmd = "stop" });
             Process p;
             lock (_sync)
             {
                 p = _proc;
                 if (p == null)
                     return;
-                try
-                {
-                    _stdin.Write(new JavaScriptSerializer().Serialize(new { cmd = "stop" }) + "\n");
-                    _stdin.Close();
-                }
+                try { _stdin.Close(); }
                 catch (IOException) { }
                 catch (ObjectDisposedException) { }
                 _proc = null;
