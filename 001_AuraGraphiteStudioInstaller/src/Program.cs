@@ -38,14 +38,14 @@ namespace AuraGraphiteStudioInstaller
                 var dir = GetSavedOrDefaultDir();
                 try
                 {
-                    // Silent mode passes no progress callback and swallows every failure,
-                    // including a missing payload or a rejected archive path.
+                    // Silent mode passes no progress callback and shows no error; a failure,
+                    // including a missing payload or a rejected archive path, sets exit code 1.
                     PerformInstall(dir, null);
                     var exe = Path.Combine(dir, "AURAGraphiteStudio.exe");
                     if (File.Exists(exe))
                         Process.Start(new ProcessStartInfo { FileName = exe, Arguments = "--minimized", UseShellExecute = true });
                 }
-                catch { /* тихий режим */ }
+                catch { Environment.ExitCode = 1; /* тихий режим */ }
                 return;
             }
 
@@ -220,6 +220,10 @@ namespace AuraGraphiteStudioInstaller
             try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\AURA\GraphiteStudio", false); } catch { }
             try { File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "AURA Graphite Studio.lnk")); } catch { }
             try { Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "AURA Graphite Studio"), true); } catch { }
+            // The final message comes before the delayed cmd starts, so the uninstaller has exited
+            // (and Uninstall.exe is no longer locked) when the folder is removed.
+            if (confirm)
+                System.Windows.MessageBox.Show("AURA Graphite studio ai удалена.", "AURA Graphite", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             // удаление файлов приложения — после завершения (через отложенный cmd)
             try
             {
@@ -230,13 +234,14 @@ namespace AuraGraphiteStudioInstaller
                     {
                         FileName = "cmd.exe",
                         Arguments = "/C ping 127.0.0.1 -n 3 > nul & rd /s /q \"" + dir + "\"",
+                        // Started outside the install folder (the Start-menu shortcut's working
+                        // directory), which could not be removed while cmd stood in it.
+                        WorkingDirectory = Path.GetTempPath(),
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true
                     });
             }
             catch { }
-            if (confirm)
-                System.Windows.MessageBox.Show("AURA Graphite studio ai удалена.", "AURA Graphite", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
         }
     }
 }

@@ -157,6 +157,9 @@ namespace AuraGraphiteStudio
             try
             {
                 var customs = LoadCustomPrompts();
+                // An existing file that loads as empty may be unreadable; it is kept aside as .bak
+                // before being overwritten, so its prompts are not erased.
+                if (customs.Count == 0 && File.Exists(PromptsPath)) File.Copy(PromptsPath, PromptsPath + ".bak", true);
                 // This sets the flag on the caller's object as well as on the stored copy.
                 item.IsCustom = true;
                 // Names are unique ignoring case: saving a name that already exists replaces the

@@ -242,7 +242,7 @@ namespace AuraGraphiteStudio {
                         _imgPreview.Source = bmp;
                     }
                 }
-                catch { }
+                catch (Exception ex) { MessageBox.Show("Не удалось показать изображение: " + ex.Message); }
                 await RefreshWalletAsync();
             }
             else

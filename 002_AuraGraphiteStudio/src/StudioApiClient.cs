@@ -358,6 +358,8 @@ namespace AuraGraphiteStudio
                         // streaming, so the request is repeated once through the non-streaming
                         // endpoint with the same arguments. Any deltas already passed to onDelta
                         // are not undone, but a 404 normally arrives before any stream body.
+                        // The 404 response is closed first so its connection goes back to the pool.
+                        er.Close();
                         return GenerateText(prompt, platform, modelId, tone, strictFacts, history);
                     }
                     string err = wex.Message;
@@ -393,9 +395,10 @@ namespace AuraGraphiteStudio
             string localPath = "";
             if (!string.IsNullOrEmpty(b64))
             {
-                // This throws FormatException on malformed base64, and that exception is not
-                // caught here.
-                byte[] png = Convert.FromBase64String(b64);
+                // Malformed base64 is reported as a failed result rather than thrown to the UI.
+                byte[] png;
+                try { png = Convert.FromBase64String(b64); }
+                catch (FormatException) { return new ImageGenResult { Ok = false, Error = "Сервер вернул повреждённое изображение." }; }
                 // The file name has one-second resolution, so two images saved within the same
                 // second overwrite each other.
                 localPath = Path.Combine(StudioMeta.OutputImagesDir, "aura_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png");
