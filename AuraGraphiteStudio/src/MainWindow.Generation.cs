@@ -108,7 +108,7 @@ namespace AuraGraphiteStudio {
             _btnGenText.Background = MakeHorizGrad("#B91C1C", "#DC2626");
             _btnGenText.BorderBrush = B("#FCA5A5");
             _pbTextGen.Visibility = Visibility.Visible;
-            _lblTextMeter.Foreground = B(ColEmeraldHi);
+            _lblTextMeter.Foreground = B(ColAccentHi);
             _lblTextMeter.Text = "Потоковая генерация (" + modelId + ")…";
 
             TextGenResult result;
@@ -125,7 +125,7 @@ namespace AuraGraphiteStudio {
                 _textStreamCts = null;
                 _pbTextGen.Visibility = Visibility.Collapsed;
                 if (_lblBtnGenText != null) _lblBtnGenText.Text = "Сгенерировать текст";
-                _btnGenText.Background = MakeHorizGrad(ColEmerald, "#9333EA");
+                _btnGenText.Background = MakeHorizGrad(ColAccent, "#9333EA");
                 _btnGenText.BorderBrush = B("#C4B5FD");
             }
 
@@ -152,7 +152,7 @@ namespace AuraGraphiteStudio {
                 // history.
                 PersistChatSession(prompt, result.Text, _selectedPlatform, modelId, useChat);
 
-                _lblTextMeter.Foreground = B(result.Aborted ? ColGold : ColEmeraldHi);
+                _lblTextMeter.Foreground = B(result.Aborted ? ColGold : ColAccentHi);
                 // An aborted run shows no token counts or balance; the wallet refresh below brings
                 // the real charge.
                 if (result.Aborted)
@@ -278,7 +278,7 @@ namespace AuraGraphiteStudio {
             if (_lblSecAttest != null)
             {
                 _lblSecAttest.Text = _hwId.VmReason + " (" + _hwId.HwFactorsValid + "/7 аппаратных факторов)";
-                _lblSecAttest.Foreground = B(_hwId.IsVm ? ColGold : ColEmeraldHi);
+                _lblSecAttest.Foreground = B(_hwId.IsVm ? ColGold : ColAccentHi);
             }
             _lblSecKeyMode.Text = _hwId.KeyStorageMode;
             _lblSecThumb.Text = _hwId.KeyThumbprint;

@@ -37,7 +37,7 @@ namespace AuraGraphiteStudio
 
             _btnGenImg.IsEnabled = false;
             _pbImgGen.Visibility = Visibility.Visible;
-            _lblImgMeter.Foreground = B(ColEmeraldHi);
+            _lblImgMeter.Foreground = B(ColAccentHi);
             _lblImgMeter.Text = "Создаю изображение (" + imgModel + ")…";
 
             ImageGenResult result;
@@ -55,7 +55,7 @@ namespace AuraGraphiteStudio
 
             if (result.Ok)
             {
-                _lblImgMeter.Foreground = B(ColEmeraldHi);
+                _lblImgMeter.Foreground = B(ColAccentHi);
                 // Prefers the model reported by the server, falling back to the requested one; the
                 // ledger hash suffix appears only when present.
                 _lblImgMeter.Text = string.Format("Готово ({0}) · −{1:0.00} тк · Остаток {2:0.00} тк{3}",
@@ -194,7 +194,7 @@ namespace AuraGraphiteStudio
                 ApiActionResult res = await Task.Run(() => _api.ApplyReferralCode(code));
                 // Re-enabled before the result is inspected, so a failed attempt can be retried.
                 btnRef.IsEnabled = true;
-                lblStatus.Foreground = B(res.Ok ? ColEmeraldHi : "#F87171");
+                lblStatus.Foreground = B(res.Ok ? ColAccentHi : "#F87171");
                 lblStatus.Text = res.Ok ? res.Message : res.Error;
                 if (res.Ok)
                     await RefreshWalletAsync();
@@ -214,7 +214,7 @@ namespace AuraGraphiteStudio
                     // Clipboard access can fail when another process holds it; the code is still
                     // shown in lblCode.
                     try { Clipboard.SetText(res.Value); } catch { }
-                    lblStatus.Foreground = B(ColEmeraldHi);
+                    lblStatus.Foreground = B(ColAccentHi);
                     lblStatus.Text = "Одноразовый код " + res.Value + " скопирован (действует 10 минут). Введите его в AURA Contenta.";
                 }
                 else
@@ -239,7 +239,7 @@ namespace AuraGraphiteStudio
                     pb.IsEnabled = true;
                     if (res.Ok)
                     {
-                        lblStatus.Foreground = B(ColEmeraldHi);
+                        lblStatus.Foreground = B(ColAccentHi);
                         lblStatus.Text = res.Message + " Ссылка оплаты открыта в браузере.";
                         try
                         {

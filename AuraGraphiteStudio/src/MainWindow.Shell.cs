@@ -42,21 +42,21 @@ namespace AuraGraphiteStudio
             WindowChrome.SetWindowChrome(dlg, new WindowChrome {
                 CaptionHeight = 0, ResizeBorderThickness = new Thickness(0),
                 GlassFrameThickness = new Thickness(0), CornerRadius = new CornerRadius(12) });
-            var frame = new Border { Background = B(ColBg), BorderBrush = B(ColEmeraldLine), BorderThickness = new Thickness(1) };
+            var frame = new Border { Background = B(ColBg), BorderBrush = B(ColAccentLine), BorderThickness = new Thickness(1) };
             var g = new Grid();
             // Row 0 is the 3 px accent strip, row 1 the 40 px title bar, and row 2 takes all
             // remaining height for the cards.
             g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3) });
             g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(40) });
             g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            g.Children.Add(new Border { Background = MakeHorizGrad(ColEmerald, ColEmeraldHi) });
+            g.Children.Add(new Border { Background = MakeHorizGrad(ColAccent, ColAccentHi) });
             var top = new Grid { Background = B(ColTitleTop) };
             top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             top.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             top.Children.Add(new TextBlock {
                 Text = "AURA HUB · ПОПОЛНЕНИЕ · CONTENTA · РЕФЕРАЛКА",
                 FontSize = 10.6, FontFamily = new FontFamily("Consolas"), FontWeight = FontWeights.Bold,
-                Foreground = B(ColEmeraldHi), VerticalAlignment = VerticalAlignment.Center,
+                Foreground = B(ColAccentHi), VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(14, 0, 0, 0) });
             var xButton = MakeChromeBtn("✕", "Закрыть", true);
             xButton.Margin = new Thickness(0, 0, 8, 0);
@@ -80,7 +80,7 @@ namespace AuraGraphiteStudio
             refIn.Children.Add(new TextBlock { Text = "Реферальная программа (+10% от заработка друзей)", FontSize = 12.2,
                 FontWeight = FontWeights.Bold, Foreground = B(ColText) });
             refIn.Children.Add(new TextBlock { Text = String.Format("Ваш код: {0} · Приглашено: {1} · Получено: +{2:0.00} тк",
-                myRef, cnt, earned), FontSize = 10.5, FontFamily = new FontFamily("Consolas"), Foreground = B(ColEmeraldHi),
+                myRef, cnt, earned), FontSize = 10.5, FontFamily = new FontFamily("Consolas"), Foreground = B(ColAccentHi),
                 Margin = new Thickness(0, 3, 0, 7) });
             var refRow = new Grid();
             refRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -89,7 +89,7 @@ namespace AuraGraphiteStudio
                 Background = B(ColInput), Foreground = B(ColText), BorderBrush = B(ColBorder),
                 FontFamily = new FontFamily("Consolas") };
             var btnRef = MakeGhostBtn(null, "Применить код", 29);
-            btnRef.BorderBrush = B(ColEmeraldLine);
+            btnRef.BorderBrush = B(ColAccentLine);
             refRow.Children.Add(txtRef);
             Grid.SetColumn(btnRef, 1);
             refRow.Children.Add(btnRef);
@@ -140,7 +140,7 @@ namespace AuraGraphiteStudio
                 // Copies the pack id into a per-iteration local, paired with its button for
                 // WireAccountDialog.
                 string pid = payPacks[pi][0];
-                var pbtn = MakeEmeraldBtn(null, payPacks[pi][1], 32);
+                var pbtn = MakeAccentBtn(null, payPacks[pi][1], 32);
                 pbtn.Padding = new Thickness(6, 0, 6, 0);
                 // No outer gap on the first and last button, and 4 px between neighbours. This
                 // relies on there being exactly three packs, since index 2 is treated as the last
@@ -194,8 +194,8 @@ namespace AuraGraphiteStudio
             _engine.SendCommand(new { cmd = _enginePaused ? "pause" : "resume" });
             _lblPlaqueToggleBtn.Text = _enginePaused ? "Возобновить" : "Пауза мощностей";
             _lblPlaqueEngineStatus.Text = _enginePaused ? "На паузе" : "Начисление активно";
-            _dotPlaqueEngine.Fill = B(_enginePaused ? ColGold : ColEmeraldHi);
-            _dotSideNode.Fill = B(_enginePaused ? ColGold : ColEmeraldHi);
+            _dotPlaqueEngine.Fill = B(_enginePaused ? ColGold : ColAccentHi);
+            _dotSideNode.Fill = B(_enginePaused ? ColGold : ColAccentHi);
         }
 
         private void InitTray()
@@ -430,7 +430,7 @@ namespace AuraGraphiteStudio
             if (_lblSecAttest != null)
             {
                 _lblSecAttest.Text = "Физический ПК подтверждён (7/7 аппаратных факторов)";
-                _lblSecAttest.Foreground = B(ColEmeraldHi);
+                _lblSecAttest.Foreground = B(ColAccentHi);
             }
             _lblPlaqueBalance.Text = "47.50";
             _lblPlaqueSubStats.Text = "+58.20 заработ. · −10.70 потрач.";
@@ -439,7 +439,7 @@ namespace AuraGraphiteStudio
             if (_lblPlaqueStreak != null)
             {
                 _lblPlaqueStreak.Text = "🔥 Серия 7 дн. · Бонус +15% активен!";
-                _lblPlaqueStreak.Foreground = B(ColEmeraldHi);
+                _lblPlaqueStreak.Foreground = B(ColAccentHi);
             }
             if (_lblPlaqueRefCode != null)
             {
@@ -561,7 +561,7 @@ namespace AuraGraphiteStudio
             {
                 bool act = (n == idx);
                 _navBtns[n].Background = act ? (Brush)B("#1D1633") : (Brush)Brushes.Transparent;
-                _navBtns[n].BorderBrush = act ? (Brush)B(ColEmeraldLine) : (Brush)Brushes.Transparent;
+                _navBtns[n].BorderBrush = act ? (Brush)B(ColAccentLine) : (Brush)Brushes.Transparent;
                 _navBars[n].Visibility = act ? Visibility.Visible : Visibility.Collapsed;
             }
         }
@@ -573,7 +573,7 @@ namespace AuraGraphiteStudio
         private Button MakeNavItem(int idx, string ico, string title, string badge)
         {
             // The bar starts collapsed. SwitchTab makes it visible only for the active tab.
-            var bar = new Border { Width = 3, Height = 20, Background = B(ColEmeraldHi), CornerRadius = new CornerRadius(2), Margin = new Thickness(0, 0, 8, 0), Visibility = Visibility.Collapsed };
+            var bar = new Border { Width = 3, Height = 20, Background = B(ColAccentHi), CornerRadius = new CornerRadius(2), Margin = new Thickness(0, 0, 8, 0), Visibility = Visibility.Collapsed };
             _navBars.Add(bar);
             var g = new Grid();
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -581,7 +581,7 @@ namespace AuraGraphiteStudio
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             g.Children.Add(bar);
-            var icnV = MakeIcon(ico, ColEmeraldHi, 14, new Thickness(0, 0, 8, 0));
+            var icnV = MakeIcon(ico, ColAccentHi, 14, new Thickness(0, 0, 8, 0));
             Grid.SetColumn(icnV, 1); g.Children.Add(icnV);
             var titleT = new TextBlock { Text = title, FontSize = 11.8, FontWeight = FontWeights.SemiBold, Foreground = B(ColText), VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(titleT, 2); g.Children.Add(titleT);

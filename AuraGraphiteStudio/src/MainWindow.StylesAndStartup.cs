@@ -114,27 +114,27 @@ namespace AuraGraphiteStudio
         private static Button MakeGhostBtn(string ico, string text, double height)
         {
             TextBlock label;
-            var btn = MakeFlatBtn(ico, text, height, ColEmeraldHi, out label);
+            var btn = MakeFlatBtn(ico, text, height, ColAccentHi, out label);
             btn.Background = B(ColCardAlt);
             btn.BorderBrush = B(ColBorder);
             btn.Foreground = B(ColText);
             return btn;
         }
 
-        private static Button MakeEmeraldBtn(string ico, string text, double height)
+        private static Button MakeAccentBtn(string ico, string text, double height)
         {
             TextBlock label;
-            return MakeEmeraldBtn(ico, text, height, out label);
+            return MakeAccentBtn(ico, text, height, out label);
         }
 
         /// <summary>
         /// The colours match what RunTextGenerationAsync restores after a stream, so a button that
         /// was recoloured for Stop comes back looking exactly as built.
         /// </summary>
-        private static Button MakeEmeraldBtn(string ico, string text, double height, out TextBlock label)
+        private static Button MakeAccentBtn(string ico, string text, double height, out TextBlock label)
         {
             var btn = MakeFlatBtn(ico, text, height, "#FFFFFF", out label);
-            btn.Background = MakeHorizGrad(ColEmerald, "#9333EA");
+            btn.Background = MakeHorizGrad(ColAccent, "#9333EA");
             btn.BorderBrush = B("#C4B5FD");
             btn.Foreground = Brushes.White;
             btn.FontWeight = FontWeights.Bold;
@@ -161,9 +161,9 @@ namespace AuraGraphiteStudio
 
         private static void StyleChip(Button b, bool active)
         {
-            b.Background = B(active ? ColEmeraldSoft : ColCardAlt);
-            b.BorderBrush = B(active ? ColEmerald : ColBorder);
-            b.Foreground = B(active ? ColEmeraldHi : ColMuted);
+            b.Background = B(active ? ColAccentSoft : ColCardAlt);
+            b.BorderBrush = B(active ? ColAccent : ColBorder);
+            b.Foreground = B(active ? ColAccentHi : ColMuted);
         }
 
         private static Button MakeChromeBtn(string glyph, string tooltip, bool isClose)
@@ -292,9 +292,9 @@ namespace AuraGraphiteStudio
             _lblPlaqueStreak.Text = snap.StreakDays > 0
                 ? "🔥 Серия " + snap.StreakDays + " дн." + (snap.StreakBonusActive ? " · Бонус серии активен!" : "")
                 : "Серия: 0 дн. · вычисляйте каждый день ради бонуса";
-            _lblPlaqueStreak.Foreground = B(snap.StreakBonusActive ? ColEmeraldHi : ColMuted);
+            _lblPlaqueStreak.Foreground = B(snap.StreakBonusActive ? ColAccentHi : ColMuted);
             _lblPlaqueRefCode.Text = string.IsNullOrEmpty(snap.ReferralCode) ? "Код: —" : "Код: " + snap.ReferralCode + " (+10%)";
-            _dotSideNode.Fill = B(_enginePaused ? ColGold : ColEmeraldHi);
+            _dotSideNode.Fill = B(_enginePaused ? ColGold : ColAccentHi);
             _lblSideNodeStatus.Text = "Узел в сети · кошелёк синхронизирован";
             if (!string.IsNullOrEmpty(snap.DeviceId)) _lblSecDeviceId.Text = snap.DeviceId;
             UpdateGoalProgressBar(snap.BalanceTokens);

@@ -55,9 +55,9 @@ namespace AuraGraphiteStudio
                 Grid.SetColumn(op, 1);
                 grid.Children.Add(op);
 
-                // Earn entries are drawn in emerald and all others in gold. The mini feed uses the
-                // same rule.
-                var delta = new TextBlock { Text = r.DeltaStr, FontSize = 11.0, FontFamily = new FontFamily("Consolas"), FontWeight = FontWeights.Bold, Foreground = B(r.IsEarn ? ColEmeraldHi : ColGold), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+                // Earn entries are drawn in the accent colour and all others in gold. The mini feed
+                // uses the same rule.
+                var delta = new TextBlock { Text = r.DeltaStr, FontSize = 11.0, FontFamily = new FontFamily("Consolas"), FontWeight = FontWeights.Bold, Foreground = B(r.IsEarn ? ColAccentHi : ColGold), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(delta, 2);
                 grid.Children.Add(delta);
 
@@ -87,7 +87,7 @@ namespace AuraGraphiteStudio
                 var mop = new TextBlock { Text = r.Operation, FontSize = 9.6, Foreground = B(ColMuted), TextTrimming = TextTrimming.CharacterEllipsis };
                 mg.Children.Add(mop);
 
-                var md = new TextBlock { Text = r.DeltaStr, FontSize = 9.6, FontFamily = new FontFamily("Consolas"), FontWeight = FontWeights.Bold, Foreground = B(r.IsEarn ? ColEmeraldHi : ColGold) };
+                var md = new TextBlock { Text = r.DeltaStr, FontSize = 9.6, FontFamily = new FontFamily("Consolas"), FontWeight = FontWeights.Bold, Foreground = B(r.IsEarn ? ColAccentHi : ColGold) };
                 Grid.SetColumn(md, 1);
                 mg.Children.Add(md);
 
@@ -448,7 +448,7 @@ namespace AuraGraphiteStudio
             }
 
             RenderChatTurns(_chatHistory);
-            _lblTextMeter.Foreground = B(ColEmeraldHi);
+            _lblTextMeter.Foreground = B(ColAccentHi);
             _lblTextMeter.Text = "Загружен сохранённый диалог · " + selChat.Title;
         }
 
@@ -521,8 +521,8 @@ namespace AuraGraphiteStudio
                 
                 var itemAcc = _cmbCoverAccent != null ? _cmbCoverAccent.SelectedItem as ComboBoxItem : null;
                 // Without a chosen position the overlay goes at the bottom. Without a chosen
-                // accent it uses the emerald colour.
-                string accent = itemAcc != null && itemAcc.Tag != null ? itemAcc.Tag.ToString() : ColEmerald;
+                // accent it uses the main accent colour.
+                string accent = itemAcc != null && itemAcc.Tag != null ? itemAcc.Tag.ToString() : ColAccent;
 
                 // The composer writes a new file, and the preview and gallery then switch to that
                 // output. Further overlays therefore build on the result, not on the first image.
@@ -531,7 +531,7 @@ namespace AuraGraphiteStudio
                 LoadPreviewImage(outPath);
                 RefreshLocalGallery();
 
-                _lblImgMeter.Foreground = B(ColEmeraldHi);
+                _lblImgMeter.Foreground = B(ColAccentHi);
                 _lblImgMeter.Text = "Локальная обложка сохранена (0.00 тк списано) · " + Path.GetFileName(outPath);
             }
             catch (Exception ex)
@@ -591,7 +591,7 @@ namespace AuraGraphiteStudio
                         Padding = new Thickness(2),
                         Margin = new Thickness(0, 0, 6, 0),
                         Background = B(ColInput),
-                        BorderBrush = B(string.Equals(filePath, _lastSavedImagePath, StringComparison.OrdinalIgnoreCase) ? ColEmeraldHi : ColBorder),
+                        BorderBrush = B(string.Equals(filePath, _lastSavedImagePath, StringComparison.OrdinalIgnoreCase) ? ColAccentHi : ColBorder),
                         BorderThickness = new Thickness(1),
                         ToolTip = Path.GetFileName(filePath),
                         Cursor = System.Windows.Input.Cursors.Hand
@@ -604,7 +604,7 @@ namespace AuraGraphiteStudio
                         // The gallery is rebuilt so that the highlight follows the newly opened
                         // file.
                         RefreshLocalGallery(); // refresh active borders
-                        _lblImgMeter.Foreground = B(ColEmeraldHi);
+                        _lblImgMeter.Foreground = B(ColAccentHi);
                         _lblImgMeter.Text = "Открыто из галереи: " + Path.GetFileName(filePath) + " (можно наложить текст за 0 тк)";
                     };
 

@@ -178,7 +178,7 @@ namespace AuraGraphiteStudio
             };
             genRow.Children.Add(_chkStrictFacts);
 
-            _btnGenText = MakeEmeraldBtn(IcoBolt, "Сгенерировать текст", 34, out _lblBtnGenText);
+            _btnGenText = MakeAccentBtn(IcoBolt, "Сгенерировать текст", 34, out _lblBtnGenText);
             // The button and Ctrl+Enter both call the same method. Neither path disables the
             // trigger here, so any guard against overlapping requests has to live inside
             // OnGenTextClick.
@@ -206,7 +206,7 @@ namespace AuraGraphiteStudio
             _lblTextMeter = new TextBlock
             {
                 Text = "Результат генерации", FontSize = 11, FontFamily = new FontFamily("Consolas"),
-                Foreground = B(ColEmeraldHi), VerticalAlignment = VerticalAlignment.Center,
+                Foreground = B(ColAccentHi), VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 10, 0)
             };
             meterRow.Children.Add(_lblTextMeter);
@@ -236,7 +236,7 @@ namespace AuraGraphiteStudio
                 _txtTextOutput.Text = "";
                 // The meter colour is restored because other code paths may have recoloured it to
                 // show a state.
-                _lblTextMeter.Foreground = B(ColEmeraldHi);
+                _lblTextMeter.Foreground = B(ColAccentHi);
                 _lblTextMeter.Text = "Новый диалог · Готово к генерации";
             };
             spBtns.Children.Add(btnClear);

@@ -35,18 +35,14 @@ namespace AuraGraphiteStudio
         private const string ColMuted        = "#94A3B8";
         private const string ColDim          = "#64748B";
 
-        /// <summary>
-        /// Despite the Emerald names, these hold the purple accent colours. The names are kept as
-        /// they are because they are used throughout.
-        /// </summary>
-        private const string ColEmerald       = "#7C3AED";   // главный акцент: неоновый пурпурный
-        private const string ColEmeraldHi     = "#A78BFA";
-        private const string ColEmeraldSoft   = "#1E1535";
-        private const string ColEmeraldLine   = "#4C2D8C";
+        private const string ColAccent       = "#7C3AED";   // главный акцент: неоновый пурпурный
+        private const string ColAccentHi     = "#A78BFA";
+        private const string ColAccentSoft   = "#1E1535";
+        private const string ColAccentLine   = "#4C2D8C";
 
         /// <summary>
-        /// Gold, coral and emerald mark the UNLIMITED/PRO, MAX and status badges. Reusing these
-        /// colours elsewhere would blur those meanings.
+        /// Gold and coral mark the UNLIMITED/PRO and MAX badges. Reusing these colours elsewhere
+        /// would blur those meanings.
         /// </summary>
         private const string ColGold         = "#F59E0B";   // зарезервирован под бейджи UNLIMITED/PRO
         private const string ColGoldSoft     = "#292011";
@@ -492,7 +488,7 @@ namespace AuraGraphiteStudio
             foot.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             // This is static text. It is replaced only by code that writes to _lblFooterMsg.
             _lblFooterMsg = new TextBlock { Text = "AURA Graphite Studio v2.0.0 · Привязка к железу (HWID + ECDSA P-256) · Каждый токен подтверждён сервером", FontSize = 10.6, Foreground = B(ColDim), VerticalAlignment = VerticalAlignment.Center };
-            var footRight = new TextBlock { Text = "Zero-Trust Ledger · SHA-256 Auto-Update", FontSize = 10.4, FontFamily = new FontFamily("Consolas"), Foreground = B(ColEmeraldHi), VerticalAlignment = VerticalAlignment.Center };
+            var footRight = new TextBlock { Text = "Zero-Trust Ledger · SHA-256 Auto-Update", FontSize = 10.4, FontFamily = new FontFamily("Consolas"), Foreground = B(ColAccentHi), VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(footRight, 1);
             foot.Children.Add(_lblFooterMsg);
             foot.Children.Add(footRight);
