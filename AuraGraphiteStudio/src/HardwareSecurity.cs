@@ -149,7 +149,7 @@ namespace AuraGraphiteStudio
                 if (IsMeaningfulHwValue(v)) validFactors++;
             }
 
-            var sb = new List<string>
+            var factors = new List<string>
             {
                 "MG:" + mg,
                 "MB:" + mbsn,
@@ -162,7 +162,7 @@ namespace AuraGraphiteStudio
             // Every factor is included even when it is "NA" or meaningless, so the hash stays
             // stable whether or not a query fails. The labels and the version prefix are part of
             // the hashed text, and changing any of them changes every device's HWID.
-            string fingerprintData = "AURA-HWID-V1|" + string.Join("|", sb);
+            string fingerprintData = "AURA-HWID-V1|" + string.Join("|", factors);
             hwidHash = Sha256Hex(Encoding.UTF8.GetBytes(fingerprintData));
         }
 

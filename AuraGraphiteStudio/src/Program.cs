@@ -19,18 +19,18 @@ namespace AuraGraphiteStudio
         [STAThread]
         public static int Main(string[] args)
         {
-            string captureId = null;
+            string captureDir = null;
             bool minimized = false;
             bool cryptoSelfTest = false;
             if (args != null)
             {
                 // Arguments match case-insensitively, and later ones overwrite earlier ones;
-                // --capture with nothing after it is ignored, leaving captureId null.
+                // --capture with nothing after it is ignored, leaving captureDir null.
                 for (int i = 0; i < args.Length; i++)
                 {
                     if (string.Equals(args[i], "--capture", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length)
                     {
-                        captureId = args[i + 1];
+                        captureDir = args[i + 1];
                     }
                     else if (string.Equals(args[i], "--minimized", StringComparison.OrdinalIgnoreCase))
                     {
@@ -55,10 +55,10 @@ namespace AuraGraphiteStudio
                 {
                     // Path to the worker script inside the install folder, passed to the hardware
                     // identity lookup.
-                    string studioDir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ai_core", "graphite_worker.py");
-                    HardwareIdentity idSelf = HardwareSecurity.GetIdentity(StudioMeta.DataRoot, studioDir);
-                    StudioConfig stSelf = StudioConfig.Load();
-                    StudioApiClient apiSelf = new StudioApiClient(stSelf, idSelf);
+                    string workerPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ai_core", "graphite_worker.py");
+                    HardwareIdentity idSelf = HardwareSecurity.GetIdentity(StudioMeta.DataRoot, workerPath);
+                    StudioConfig cfgSelf = StudioConfig.Load();
+                    StudioApiClient apiSelf = new StudioApiClient(cfgSelf, idSelf);
                     WalletSnapshot wallSelf = apiSelf.RegisterAndSyncWallet("Test RTX GPU", 8.0);
                     string reportSelf = System.IO.Path.Combine(StudioMeta.DataRoot, "crypto_selftest.txt");
                     StringBuilder rep = new StringBuilder();
@@ -149,9 +149,9 @@ namespace AuraGraphiteStudio
                 }
             }
 
-            // With a capture id the single-instance check is skipped and a MainWindow opens in
+            // With a capture folder the single-instance check is skipped and a MainWindow opens in
             // capture mode.
-            if (string.IsNullOrEmpty(captureId))
+            if (string.IsNullOrEmpty(captureDir))
             {
                 bool createdNew;
                 // The mutex is created only for a normal launch; a --capture launch skips it and
@@ -184,7 +184,7 @@ namespace AuraGraphiteStudio
             try
             {
                 Application app = new Application();
-                app.Run(new MainWindow(minimized, captureId));
+                app.Run(new MainWindow(minimized, captureDir));
                 // Keeps the mutex reachable until the message loop returns, so it is not collected
                 // while the app runs and a second launch still sees createdNew as false.
                 if (_mutex != null) GC.KeepAlive(_mutex);

@@ -86,8 +86,8 @@ namespace AuraGraphiteStudio
                     httpStatus = (int)resp.StatusCode;
                     using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     {
-                        string etext = sr.ReadToEnd();
-                        return (Dictionary<string, object>)_json.Deserialize(etext, typeof(Dictionary<string, object>));
+                        string text = sr.ReadToEnd();
+                        return (Dictionary<string, object>)_json.Deserialize(text, typeof(Dictionary<string, object>));
                     }
                 }
             }
