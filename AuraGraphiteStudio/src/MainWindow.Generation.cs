@@ -270,7 +270,7 @@ namespace AuraGraphiteStudio {
         {
             // Hardware collection runs off the UI thread; every _hwId field read below is filled
             // by the time the await returns.
-            await Task.Run(new Action(CollectHardwareIdentity));
+            await Task.Run(CollectHardwareIdentity);
 
             _lblTopShield.Text = "Устройство " + _hwId.HwidShort + " · Защита активна";
             _lblPlaqueHwid.Text = "HWID: " + _hwId.HwidShort;
@@ -300,7 +300,7 @@ namespace AuraGraphiteStudio {
             // Without an API client there is nothing to query, so the shown balance is left as it
             // is.
             if (_api == null) return;
-            WalletSnapshot snapshot = await Task.Run(new Func<WalletSnapshot>(FetchWalletSnapshot));
+            WalletSnapshot snapshot = await Task.Run(FetchWalletSnapshot);
             ApplyWalletSnapshot(snapshot);
         }
     }

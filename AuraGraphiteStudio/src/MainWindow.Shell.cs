@@ -560,8 +560,8 @@ namespace AuraGraphiteStudio
             for (int n = 0; n < _navBtns.Count; n++)
             {
                 bool act = (n == idx);
-                _navBtns[n].Background = act ? (Brush)B("#1D1633") : (Brush)Brushes.Transparent;
-                _navBtns[n].BorderBrush = act ? (Brush)B(ColAccentLine) : (Brush)Brushes.Transparent;
+                _navBtns[n].Background = act ? B("#1D1633") : Brushes.Transparent;
+                _navBtns[n].BorderBrush = act ? B(ColAccentLine) : Brushes.Transparent;
                 _navBars[n].Visibility = act ? Visibility.Visible : Visibility.Collapsed;
             }
         }

@@ -560,11 +560,8 @@ namespace AuraGraphiteStudio
                 return;
             }
 
-            foreach (string f in images)
+            foreach (string filePath in images)
             {
-                // The path is copied into a loop-local variable before the click handler captures
-                // it.
-                string filePath = f;
                 try
                 {
                     var thumb = new BitmapImage();

@@ -152,14 +152,14 @@ namespace AuraGraphiteStudio
                 Text = "Напиши продающий пост для ВК про свободное окно на маникюр завтра в 15:00: комби + укрепление гелем 2 000 ₽, 1 ч 45 мин, сухожар ГП-10, 3 хэштега.",
                 ToolTip = "Ctrl+Enter — отправить запрос (SSE-стриминг)"
             };
-            _txtTextPrompt.PreviewKeyDown += async (s, e) =>
+            _txtTextPrompt.PreviewKeyDown += (s, e) =>
             {
                 // Any Control combination counts, so Ctrl+Shift+Enter also sends. Plain Enter
                 // falls through and adds a line break.
                 if (e.Key == Key.Return && (Keyboard.Modifiers & ModifierKeys.Control) != 0)
                 {
-                    // Marking the key handled before awaiting keeps Ctrl+Enter from also inserting
-                    // a newline into the prompt, since AcceptsReturn is on.
+                    // Marking the key handled keeps Ctrl+Enter from also inserting a newline into
+                    // the prompt, since AcceptsReturn is on.
                     e.Handled = true; OnGenTextClick(s, e);
                 }
             };

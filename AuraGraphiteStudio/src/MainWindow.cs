@@ -433,10 +433,6 @@ namespace AuraGraphiteStudio
                 BorderThickness = new Thickness(1),
                 SnapsToDevicePixels = true
             };
-            // The local alias points to the same Border held in _outerFrame, which
-            // ApplyWindowStatePadding is given to adjust later.
-            Border outerFrame = _outerFrame;
-
             var root = new Grid();
             // The rows are a 46 px title bar, the content that takes the remaining height, and a
             // 28 px footer.
@@ -495,8 +491,8 @@ namespace AuraGraphiteStudio
             footer.Child = foot;
             Grid.SetRow(footer, 2); root.Children.Add(footer);
 
-            outerFrame.Child = root;
-            Content = outerFrame;
+            _outerFrame.Child = root;
+            Content = _outerFrame;
             // This runs after all four tabs are in _tabs, so SwitchTab(0) can sync the nav
             // highlight with the visible page.
             SwitchTab(0);

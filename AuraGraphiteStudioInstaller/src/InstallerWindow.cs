@@ -36,8 +36,8 @@ namespace AuraGraphiteStudioInstaller
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             WindowStyle = WindowStyle.None;
             AllowsTransparency = false;
-            Background = (Brush)B("#0C0B16");
-            Foreground = (Brush)B("#F1F5F9");
+            Background = B("#0C0B16");
+            Foreground = B("#F1F5F9");
             FontFamily = new FontFamily("Segoe UI");
             // The zero caption height and zero resize border remove the system title bar and
             // sizing edges that WindowStyle.None would otherwise leave. Dragging is handled by the
@@ -57,8 +57,8 @@ namespace AuraGraphiteStudioInstaller
         {
             Border outer = new Border
             {
-                Background = (Brush)B("#0C0B16"),
-                BorderBrush = (Brush)B("#4C2D8C"),
+                Background = B("#0C0B16"),
+                BorderBrush = B("#4C2D8C"),
                 BorderThickness = new Thickness(1)
             };
             Grid root = new Grid();
@@ -69,11 +69,11 @@ namespace AuraGraphiteStudioInstaller
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            Border accent = new Border { Background = (Brush)Grad("#7C3AED", "#A78BFA") };
+            Border accent = new Border { Background = Grad("#7C3AED", "#A78BFA") };
             Grid.SetRow(accent, 0);
             root.Children.Add(accent);
 
-            Grid tb = new Grid { Background = (Brush)B("#121022") };
+            Grid tb = new Grid { Background = B("#121022") };
             tb.MouseLeftButtonDown += delegate
             {
                 // DragMove throws InvalidOperationException unless the left button is actually
@@ -95,7 +95,7 @@ namespace AuraGraphiteStudioInstaller
                 FontSize = 10.2,
                 FontFamily = new FontFamily("Consolas"),
                 FontWeight = FontWeights.Bold,
-                Foreground = (Brush)B("#64748B"),
+                Foreground = B("#64748B"),
                 VerticalAlignment = VerticalAlignment.Center
             });
             tbSp.Children.Add(new TextBlock
@@ -104,7 +104,7 @@ namespace AuraGraphiteStudioInstaller
                 FontSize = 10.6,
                 FontFamily = new FontFamily("Consolas"),
                 FontWeight = FontWeights.Bold,
-                Foreground = (Brush)B("#A78BFA"),
+                Foreground = B("#A78BFA"),
                 VerticalAlignment = VerticalAlignment.Center
             });
             tb.Children.Add(tbSp);
@@ -114,9 +114,9 @@ namespace AuraGraphiteStudioInstaller
                 Width = 34,
                 Height = 28,
                 Margin = new Thickness(0, 0, 10, 0),
-                Background = (Brush)B("#1E1933"),
-                BorderBrush = (Brush)B("#5E2630"),
-                Foreground = (Brush)B("#FCA5A5"),
+                Background = B("#1E1933"),
+                BorderBrush = B("#5E2630"),
+                Foreground = B("#FCA5A5"),
                 BorderThickness = new Thickness(1),
                 FontWeight = FontWeights.Bold,
                 Cursor = System.Windows.Input.Cursors.Hand
@@ -151,21 +151,21 @@ namespace AuraGraphiteStudioInstaller
                 Text = "AURA",
                 FontSize = 23,
                 FontWeight = FontWeights.ExtraBold,
-                Foreground = (Brush)B("#F1F5F9")
+                Foreground = B("#F1F5F9")
             });
             t1.Children.Add(new TextBlock
             {
                 Text = " GRAPHITE",
                 FontSize = 23,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = (Brush)B("#A78BFA")
+                Foreground = B("#A78BFA")
             });
             t1.Children.Add(new TextBlock
             {
                 Text = " studio ai",
                 FontSize = 13,
                 FontWeight = FontWeights.Medium,
-                Foreground = (Brush)B("#94A3B8"),
+                Foreground = B("#94A3B8"),
                 VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(4, 0, 0, 4)
             });
@@ -175,7 +175,7 @@ namespace AuraGraphiteStudioInstaller
             {
                 Text = "Свободный ИИ-чат без цензуры · Генерация текстов и HD-изображений за мощности ПК",
                 FontSize = 11.4,
-                Foreground = (Brush)B("#94A3B8"),
+                Foreground = B("#94A3B8"),
                 Margin = new Thickness(0, 3, 0, 0),
                 TextWrapping = TextWrapping.Wrap
             });
@@ -185,8 +185,8 @@ namespace AuraGraphiteStudioInstaller
 
             Border benefits = new Border
             {
-                Background = (Brush)B("#131122"),
-                BorderBrush = (Brush)B("#2C214C"),
+                Background = B("#131122"),
+                BorderBrush = B("#2C214C"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(14, 12, 14, 12),
@@ -208,7 +208,7 @@ namespace AuraGraphiteStudioInstaller
             {
                 Text = "Папка:",
                 FontSize = 11.2,
-                Foreground = (Brush)B("#94A3B8"),
+                Foreground = B("#94A3B8"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 8, 0)
             };
@@ -217,9 +217,9 @@ namespace AuraGraphiteStudioInstaller
             {
                 Text = _installDir,
                 Height = 30,
-                Background = (Brush)B("#0A0914"),
-                Foreground = (Brush)B("#CBD5E1"),
-                BorderBrush = (Brush)B("#2E234D"),
+                Background = B("#0A0914"),
+                Foreground = B("#CBD5E1"),
+                BorderBrush = B("#2E234D"),
                 Padding = new Thickness(8, 5, 8, 5),
                 FontFamily = new FontFamily("Consolas"),
                 FontSize = 10.6,
@@ -233,9 +233,9 @@ namespace AuraGraphiteStudioInstaller
                 Height = 30,
                 Padding = new Thickness(12, 0, 12, 0),
                 Margin = new Thickness(8, 0, 0, 0),
-                Background = (Brush)B("#1B1730"),
-                BorderBrush = (Brush)B("#3B2D63"),
-                Foreground = (Brush)B("#E2E8F0"),
+                Background = B("#1B1730"),
+                BorderBrush = B("#3B2D63"),
+                Foreground = B("#E2E8F0"),
                 BorderThickness = new Thickness(1),
                 FontSize = 11.2,
                 FontWeight = FontWeights.SemiBold,
@@ -264,9 +264,9 @@ namespace AuraGraphiteStudioInstaller
                 Minimum = 0,
                 Maximum = 100,
                 Value = 0,
-                Background = (Brush)B("#0A0914"),
-                Foreground = (Brush)B("#8B5CF6"),
-                BorderBrush = (Brush)B("#3B2D63"),
+                Background = B("#0A0914"),
+                Foreground = B("#8B5CF6"),
+                BorderBrush = B("#3B2D63"),
                 BorderThickness = new Thickness(1),
                 Margin = new Thickness(0, 0, 0, 6)
             };
@@ -274,7 +274,7 @@ namespace AuraGraphiteStudioInstaller
             {
                 Text = "Готово к установке в 1 клик · Тихие SHA-256 обновления и работа в трее включены",
                 FontSize = 10.8,
-                Foreground = (Brush)B("#64748B")
+                Foreground = B("#64748B")
             };
             body.Children.Add(_pb);
             body.Children.Add(_lblStatus);
@@ -283,8 +283,8 @@ namespace AuraGraphiteStudioInstaller
 
             Border footer = new Border
             {
-                Background = (Brush)B("#100E1E"),
-                BorderBrush = (Brush)B("#281F44"),
+                Background = B("#100E1E"),
+                BorderBrush = B("#281F44"),
                 BorderThickness = new Thickness(0, 1, 0, 0),
                 Padding = new Thickness(24, 12, 24, 14)
             };
@@ -296,7 +296,7 @@ namespace AuraGraphiteStudioInstaller
                 Text = "AURA ECOSYSTEM · ZERO-TRUST AI · WINDOWS x64",
                 FontSize = 10,
                 FontFamily = new FontFamily("Consolas"),
-                Foreground = (Brush)B("#475569"),
+                Foreground = B("#475569"),
                 VerticalAlignment = VerticalAlignment.Center
             });
             _btnAction = new Button
@@ -304,8 +304,8 @@ namespace AuraGraphiteStudioInstaller
                 Content = "⚡ Установить AURA Graphite",
                 Height = 38,
                 Padding = new Thickness(24, 0, 24, 0),
-                Background = (Brush)Grad("#7C3AED", "#9333EA"),
-                BorderBrush = (Brush)B("#C4B5FD"),
+                Background = Grad("#7C3AED", "#9333EA"),
+                BorderBrush = B("#C4B5FD"),
                 Foreground = Brushes.White,
                 BorderThickness = new Thickness(1),
                 FontSize = 13,
@@ -372,7 +372,7 @@ namespace AuraGraphiteStudioInstaller
                 // stays draggable. Any exception thrown inside Install comes back here through the
                 // await and lands in the catch below. Progress reaches the UI only through the
                 // dispatcher callbacks in Install.
-                await Task.Run(new Action(Install));
+                await Task.Run(Install);
                 // _done is set only after a successful install, so the same button switches from
                 // "install" to "launch". A failed run leaves it false, and the next click installs
                 // again.
@@ -385,7 +385,7 @@ namespace AuraGraphiteStudioInstaller
                 // On failure every control that was disabled is turned back on. The user can then
                 // edit the folder and retry without restarting the installer.
                 _lblStatus.Text = "Ошибка установки: " + ex.Message;
-                _lblStatus.Foreground = (Brush)B("#F87171");
+                _lblStatus.Foreground = B("#F87171");
                 _btnAction.IsEnabled = true;
                 _btnBrowse.IsEnabled = true;
                 _txtDir.IsEnabled = true;
@@ -404,20 +404,20 @@ namespace AuraGraphiteStudioInstaller
             {
                 Text = "●",
                 FontSize = 9,
-                Foreground = (Brush)B("#A78BFA"),
+                Foreground = B("#A78BFA"),
                 Margin = new Thickness(0, 3, 8, 0)
             });
             TextBlock tb = new TextBlock
             {
                 FontSize = 11.2,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = (Brush)B("#CBD5E1"),
+                Foreground = B("#CBD5E1"),
                 Width = 500
             };
             tb.Inlines.Add(new Run(title + ": ")
             {
                 FontWeight = FontWeights.Bold,
-                Foreground = (Brush)B("#F1F5F9")
+                Foreground = B("#F1F5F9")
             });
             tb.Inlines.Add(new Run(desc));
             sp.Children.Add(tb);
@@ -428,8 +428,8 @@ namespace AuraGraphiteStudioInstaller
         {
             return new Border
             {
-                Background = (Brush)B(bg),
-                BorderBrush = (Brush)B(br),
+                Background = B(bg),
+                BorderBrush = B(br),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(5),
                 Padding = new Thickness(7, 2, 7, 2),
@@ -441,7 +441,7 @@ namespace AuraGraphiteStudioInstaller
                     FontSize = 9,
                     FontFamily = new FontFamily("Consolas"),
                     FontWeight = FontWeights.Bold,
-                    Foreground = (Brush)B(fg)
+                    Foreground = B(fg)
                 }
             };
         }
@@ -562,7 +562,7 @@ namespace AuraGraphiteStudioInstaller
                 {
                     _pb.Value = pct;
                     _lblStatus.Text = msg;
-                    _lblStatus.Foreground = (Brush)B("#A78BFA");
+                    _lblStatus.Foreground = B("#A78BFA");
                 }));
             });
         }

@@ -179,8 +179,7 @@ namespace AuraGraphiteStudioInstaller
                 // The shell object is bound by ProgID at runtime; if it cannot be created, the
                 // shortcut is silently not made.
                 var t = Type.GetTypeFromProgID("WScript.Shell");
-                object shell = Activator.CreateInstance(t);
-                dynamic sh = shell;
+                dynamic sh = Activator.CreateInstance(t);
                 dynamic sc = sh.CreateShortcut(lnkPath);
                 sc.TargetPath = target;
                 sc.Arguments = args ?? "";
