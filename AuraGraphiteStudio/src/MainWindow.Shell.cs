@@ -493,8 +493,10 @@ namespace AuraGraphiteStudio
                 // Fixed delays give layout and rendering time to settle before each snapshot.
                 Thread.Sleep(1400);
                 this.Dispatcher.Invoke(new Action(() => DispatcherUpdate()));
-                string[] names;
-                for (int i = 0; i < 4; i++)
+                // Names are indexed by `i`. Their order must match the tab order used by
+                // SwitchTab.
+                string[] names = new string[] { "01_dashboard.png", "02_copywriter.png", "03_gallery.png", "04_workroom.png" };
+                for (int i = 0; i < names.Length; i++)
                 {
                     // Dispatcher.Invoke is synchronous, so the lambda reads `i` before the loop
                     // advances it.
@@ -502,9 +504,6 @@ namespace AuraGraphiteStudio
                     Thread.Sleep(520);
                     this.Dispatcher.Invoke(new Action(() => DispatcherUpdate()));
                     Thread.Sleep(280);
-                    // Names are indexed by `i`. Their order must match the tab order used by
-                    // SwitchTab.
-                    names = new string[] { "01_dashboard.png", "02_copywriter.png", "03_gallery.png", "04_workroom.png" };
                     SaveWindowPng(Path.Combine(dir, names[i]));
                 }
                 File.WriteAllText(Path.Combine(dir, "ok.txt"), "ok");

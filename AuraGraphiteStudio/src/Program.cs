@@ -62,7 +62,7 @@ namespace AuraGraphiteStudio
                     WalletSnapshot wallSelf = apiSelf.RegisterAndSyncWallet("Test RTX GPU", 8.0);
                     string reportSelf = System.IO.Path.Combine(StudioMeta.DataRoot, "crypto_selftest.txt");
                     StringBuilder rep = new StringBuilder();
-                    rep.AppendLine("VERSION=2.0.0");
+                    rep.AppendLine("VERSION=" + StudioMeta.Version);
                     rep.AppendLine("HWID=" + idSelf.HwidHash);
                     rep.AppendLine("IS_VM=" + idSelf.IsVm);
                     rep.AppendLine("HW_FACTORS=" + idSelf.HwFactorsValid);

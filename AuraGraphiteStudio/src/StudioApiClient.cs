@@ -48,7 +48,7 @@ namespace AuraGraphiteStudio
             // A null proxy makes every request go straight to the server, bypassing the system
             // proxy settings.
             req.Proxy = null;
-            req.UserAgent = "AURA-Graphite-Studio/2.0.0";
+            req.UserAgent = "AURA-Graphite-Studio/" + StudioMeta.Version;
             req.Timeout = 90000;
             req.ReadWriteTimeout = 90000;
             req.ContentType = "application/json; charset=utf-8";
