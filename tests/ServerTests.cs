@@ -229,7 +229,7 @@ public sealed class ServerTests : IDisposable
         Register();
         string art = HardwareSecurity.Sha256Hex(new byte[] { 7 });
         WorkTicket t = _api.IssueWorkTicket("datanode_dpo_pair", 5);
-        WorkTicket forged = new WorkTicket { Ok = true, WorkToken = t.WorkToken, ExpectedUnits = 5, ChallengeSeed = "0" + t.ChallengeSeed.Substring(1) };
+        WorkTicket forged = new WorkTicket { Ok = true, WorkToken = t.WorkToken, ExpectedUnits = 5, ChallengeSeed = (t.ChallengeSeed[0] == '0' ? "1" : "0") + t.ChallengeSeed.Substring(1) };
         WorkClaimResult wrong = _api.ClaimWorkTicket(forged, 5, art, false);
         Assert.False(wrong.Ok);
         Assert.Contains("не сходится", wrong.Error);
